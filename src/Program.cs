@@ -92,7 +92,7 @@ public class MainWindow : Window {
   // On startup, if the resolved server address differs from the saved one, the new address is kept
   // only after it authenticates. Otherwise the saved account is left untouched and the library
   // still loads from it. Any failure while reading the store leaves the stored data unchanged.
-  Loaded+=async(_,_)=>{try{state=Store.Load();if(state.Account!=null){string? current=await LanraLiaConfiguration.Resolve();if(current!=state.Account.Address){try{Account update=state.Account with{Address=current};await api.Authenticate(update);SavedState saved=state with{Account=update};Store.Save(saved);state=saved;LanraLiaConfiguration.Accept(current);}catch{status.Text="Keeping your saved server connection.";}}await Load("TV");}else MarkNavigation();}catch{status.Text="Saved account could not be opened. Existing data was left unchanged.";}};
+  Loaded+=async(_,_)=>{try{state=Store.Load();if(state.Account!=null){string address=await LanraLiaConfiguration.Resolve();if(address!=state.Account.Address){try{Account update=state.Account with{Address=address};await api.Authenticate(update);SavedState saved=state with{Account=update};Store.Save(saved);state=saved;LanraLiaConfiguration.Accept(address);}catch{status.Text="Keeping your saved server connection.";}}await Load("TV");}else MarkNavigation();}catch{status.Text="Saved account could not be opened. Existing data was left unchanged.";}};
   timer.Tick += async(_,_)=>{clock.Text=DateTime.Now.ToShortTimeString();await LoadVisibleGuide();};timer.Start();
   // Detaching the player from the view before stopping and disposing it keeps the VideoView from
   // holding a disposed player. Bumping both generations makes pending guide and detail callbacks
@@ -101,7 +101,7 @@ public class MainWindow : Window {
  }
  static Brush ColorBrush(string hex) => (Brush)new BrushConverter().ConvertFromString(hex)!;
  public static Button Button(string text,Action action) {
-  Button button=new();button.Content=text;button.Background=Panel;button.Foreground=Ink;button.Padding=new Thickness(12,10,12,10);button.Margin=new Thickness(0,0,6,0);button.BorderThickness=new Thickness(0);button.Cursor=System.Windows.Input.Cursors.Hand;button.Click+=(_,_)=>action();return button;
+  Button button=new();button.Content=text;button.Background=Panel;button.Foreground=Ink;button.Padding=new Thickness(12,10,12,10);button.Margin=new Thickness(0,0,6,0);button.BorderThickness=new Thickness(0);button.Cursor=Cursors.Hand;button.Click+=(_,_)=>action();return button;
  }
  Item? Selected=>(list.SelectedItem as LibraryRow)?.Item;
  void MarkNavigation() {foreach(var item in navigation){item.Value.Background=item.Key==section?Ink:Panel;item.Value.Foreground=item.Key==section?Back:Ink;}}
@@ -127,16 +127,16 @@ public class MainWindow : Window {
   if(state.Account==null){status.Text="Connect your provider in Settings. No content is included.";return;}
   // Refresh drops only this section's catalog but every cached guide entry.
   if(refresh){cache.Remove(kind);guideCache.Clear();}
-  if(!cache.ContainsKey(kind))cache[kind]=await api.Catalog(state.Account,kind);Catalog selection=cache[kind];current=selection.Items;category.ItemsSource=new[]{new Group("",kind=="TV"?"All channels":"All categories")}.Concat(selection.Groups);category.SelectedIndex=0;Filter();
+  if(!cache.ContainsKey(kind))cache[kind]=await api.Catalog(state.Account,kind);Catalog catalog=cache[kind];current=catalog.Items;category.ItemsSource=new[]{new Group("",kind=="TV"?"All channels":"All categories")}.Concat(catalog.Groups);category.SelectedIndex=0;Filter();
  });
  void Filter() {
   // An empty group Id means all categories. The guide load is posted at Background priority so the
   // rows are laid out and visible before LoadVisibleGuide checks their containers.
   generation++;string group=(category.SelectedItem as Group)?.Id??"";var shown=current.Where(i=>(group==""||i.Category==group)&&i.Name.Contains(search.Text,StringComparison.OrdinalIgnoreCase)).Select((i,n)=>new LibraryRow(i,n+1)).ToList();list.ItemsSource=shown;status.Text=$"{shown.Count:N0} items · ↑↓ Browse · Enter Watch / Open · F11 Fullscreen · LanraLia Windows 0.1.0";
-  Dispatcher.BeginInvoke(new Func<Task>(async()=>await LoadVisibleGuide()),System.Windows.Threading.DispatcherPriority.Background);
+  Dispatcher.BeginInvoke(new Func<Task>(async()=>await LoadVisibleGuide()),DispatcherPriority.Background);
  }
  /// <summary>
- /// Guide rows for a channel are reused for 120 units of Protocol.Now. The cache is checked again
+ /// Guide rows for a channel are reused for 120 seconds. The cache is checked again
  /// after the gate because another caller may have filled it while this one waited. The account is
  /// captured before awaiting, and results are dropped if the account changed or the window closed,
  /// so one account's guide never lands in another's cache. Past 300 entries the whole cache is
@@ -186,11 +186,11 @@ public class MainWindow : Window {
   // The dialog is refused while a load runs, because connecting replaces the account and caches
   // that the load depends on. The guide timer is paused while the dialog is open and restarted in
   // finally.
-  if(busy){status.Text="Wait for the library to finish loading, then open your account.";return;}StopPlayback();timer.Stop();Window w=new(){Title="LanraLia TV account",Owner=this,Width=530,Height=690,MinHeight=520,Background=Back,Foreground=Brushes.White,WindowStartupLocation=WindowStartupLocation.CenterOwner};DockPanel root=new(){Margin=new Thickness(24)};w.Content=root;TextBlock note=new(){TextWrapping=TextWrapping.Wrap,Foreground=Brushes.Orange,Margin=new Thickness(0,10,0,10)};StackPanel footer=new(){};DockPanel.SetDock(footer,Dock.Bottom);root.Children.Add(footer);footer.Children.Add(note);StackPanel form=new();root.Children.Add(new ScrollViewer{Content=form,VerticalScrollBarVisibility=ScrollBarVisibility.Auto});
+  if(busy){status.Text="Wait for the library to finish loading, then open your account.";return;}StopPlayback();timer.Stop();Window w=new(){Title="LanraLia TV account",Owner=this,Width=530,Height=690,MinHeight=520,Background=Back,Foreground=Brushes.White,WindowStartupLocation=WindowStartupLocation.CenterOwner};DockPanel root=new(){Margin=new Thickness(24)};w.Content=root;TextBlock note=new(){TextWrapping=TextWrapping.Wrap,Foreground=Brushes.Orange,Margin=new Thickness(0,10,0,10)};StackPanel footer=new();DockPanel.SetDock(footer,Dock.Bottom);root.Children.Add(footer);footer.Children.Add(note);StackPanel form=new();root.Children.Add(new ScrollViewer{Content=form,VerticalScrollBarVisibility=ScrollBarVisibility.Auto});
   // A blank password field keeps the saved password. Favorites survive only when the server and
   // username match the old account, so a new password keeps them while switching server or user
   // starts an empty list.
-  TextBox field(string label,string text){form.Children.Add(new TextBlock{Text=label,Margin=new Thickness(0,14,0,6)});TextBox box=new(){Text=text,Padding=new Thickness(10),FontSize=16};form.Children.Add(box);return box;}TextBox user=field("Provider username",state.Account?.Username??"");form.Children.Add(new TextBlock{Text="Provider password",Margin=new Thickness(0,14,0,6)});PasswordBox password=new(){Padding=new Thickness(10),FontSize=16};form.Children.Add(password);form.Children.Add(new TextBlock{Text="Use HTTPS when your provider supports it. HTTP sends login details without encryption.\n\nCredentials are encrypted for your Windows user.",TextWrapping=TextWrapping.Wrap,Foreground=Brushes.LightGray,Margin=new Thickness(0,20,0,10)});bool connecting=false;Button connect=Button("Connect",async()=>{if(connecting)return;connecting=true;form.IsEnabled=false;footer.IsEnabled=false;note.Text="Connecting…";try{string? address=await LanraLiaConfiguration.Resolve();string normalized=Protocol.Normalize(address);string username=user.Text.Trim();string pass=password.Password.Length>0?password.Password:(state.Account?.Password??"");Account account=new(normalized,username,pass);if(account.Username.Length==0||account.Password.Length==0)throw new InvalidOperationException("Enter your provider username and password.");await api.Authenticate(account);LanraLiaConfiguration.Accept(account.Address);SavedState saved=state with{Account=account,Favorites=state.Account?.Address==account.Address&&state.Account.Username==account.Username?state.Favorites:new()};
+  TextBox field(string label,string text){form.Children.Add(new TextBlock{Text=label,Margin=new Thickness(0,14,0,6)});TextBox box=new(){Text=text,Padding=new Thickness(10),FontSize=16};form.Children.Add(box);return box;}TextBox user=field("Provider username",state.Account?.Username??"");form.Children.Add(new TextBlock{Text="Provider password",Margin=new Thickness(0,14,0,6)});PasswordBox password=new(){Padding=new Thickness(10),FontSize=16};form.Children.Add(password);form.Children.Add(new TextBlock{Text="Use HTTPS when your provider supports it. HTTP sends login details without encryption.\n\nCredentials are encrypted for your Windows user.",TextWrapping=TextWrapping.Wrap,Foreground=Brushes.LightGray,Margin=new Thickness(0,20,0,10)});bool connecting=false;Button connect=Button("Connect",async()=>{if(connecting)return;connecting=true;form.IsEnabled=false;footer.IsEnabled=false;note.Text="Connecting…";try{string address=await LanraLiaConfiguration.Resolve();string normalized=Protocol.Normalize(address);string username=user.Text.Trim();string pass=password.Password.Length>0?password.Password:(state.Account?.Password??"");Account account=new(normalized,username,pass);if(account.Username.Length==0||account.Password.Length==0)throw new InvalidOperationException("Enter your provider username and password.");await api.Authenticate(account);LanraLiaConfiguration.Accept(account.Address);SavedState saved=state with{Account=account,Favorites=state.Account?.Address==account.Address&&state.Account.Username==account.Username?state.Favorites:new()};
      // connecting is cleared before Close, because the Closing handler cancels while it is still
      // set.
      Store.Save(saved);state=saved;cache.Clear();guideCache.Clear();password.Clear();connecting=false;w.Close();await Load("TV");
